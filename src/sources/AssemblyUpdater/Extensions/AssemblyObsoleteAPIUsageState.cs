@@ -1,0 +1,9 @@
+namespace AssemblyUpdater.Extensions 
+{
+    public enum AssemblyObsoleteAPIUsageState 
+    {
+        NoReferencesToAssembliesWithUpdaterConfig,
+        MarkedAsUptoDate,
+        PotentialCandidateForUpdating
+    }
+}
