@@ -4,7 +4,6 @@ using System.Linq;
 using APIUpdater.Framework;
 using APIUpdater.Framework.Configuration;
 using APIUpdater.Framework.Log;
-using APIUpdater.Framework.Services;
 using APIUpdater.Framework.Util;
 using Mono.Cecil;
 using Mono.Cecil.Cil;

@@ -1,7 +1,6 @@
 using APIUpdater.Framework;
 using APIUpdater.Framework.Configuration;
 using APIUpdater.Framework.Log;
-using APIUpdater.Framework.Tasks;
 using APIUpdater.Framework.Util;
 using AssemblyUpdater.Extensions;
 using Mono.Cecil;
@@ -11,7 +10,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Unity.Cecil.Visitor;
-using Unity.CodeTools;
 
 namespace AssemblyUpdater.Steps
 {

@@ -128,7 +128,7 @@ namespace AssemblyUpdater.Application
         using (PEReader peReader = new PEReader(file))
         {
           MetadataReader reader = peReader.GetMetadataReader();
-          if (reader.MetadataKind == MetadataKind.Ecma335 && reader.IsTargetFrameworkValidOnCurrentOS())
+          if (reader.MetadataKind == MetadataKind.Ecma335 && AssemblyUpdaterUtils.IsTargetFrameworkValidOnCurrentOS(reader))
           {
             foreach (var customAttributeHandle in reader.CustomAttributes)
             {
@@ -217,7 +217,7 @@ namespace AssemblyUpdater.Application
         {
           case AssemblyObsoleteAPIUsageState.PotentialCandidateForUpdating:
             return false;
-          case AssemblyObsoleteAPIUsageState.InconclusiveNoPotentialCandidateForUpdating:
+          case AssemblyObsoleteAPIUsageState.NoReferencesToAssembliesWithUpdaterConfig:
             context.Listener.Log(LogLevel.Informational,$"Assembly {context.AssemblyPath} does not reference any assemblies with updated API");
             break;
         }
@@ -229,7 +229,7 @@ namespace AssemblyUpdater.Application
       }
     }
 
-    static Mono.Cecil.CustomAttribute GetCompatibilityVersionFrom(AssemblyDefinition assembly, string apiVersion)
+    static Mono.Cecil.CustomAttribute GetCompatibilityVersionFrom(Mono.Cecil.AssemblyDefinition assembly, string apiVersion)
     {
       if (!assembly.HasCustomAttributes)
         return null;

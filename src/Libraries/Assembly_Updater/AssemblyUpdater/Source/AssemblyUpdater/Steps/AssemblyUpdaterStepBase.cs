@@ -33,7 +33,7 @@ namespace AssemblyUpdater.Steps
       }
     }
 
-    protected void ReportUpdateApplied(bool requiresAnotherPass)
+    protected void ReportUpdateApplied(bool requiresAnotherPass = false)
     {
       updateContext.RequireUpdate = true;
       updateContext.RequiresAnotherPass = requiresAnotherPass;

@@ -1,0 +1,9 @@
+namespace APIUpdater.Framework.Log
+{
+    public interface IAPIUpdaterListener
+    {
+        void Log(LogLevel level, string message, params object[] args);
+
+        bool WillLog(LogLevel level);
+    }
+}

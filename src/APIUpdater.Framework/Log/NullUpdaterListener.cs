@@ -1,0 +1,14 @@
+namespace APIUpdater.Framework.Log
+{
+    public class NullUpdaterListener : IAPIUpdaterListener
+    {
+        public void Log(LogLevel level, string message, params object[] args)
+        {
+        }
+
+        public bool WillLog(LogLevel level)
+        {
+            return false;
+        }
+    }
+}
