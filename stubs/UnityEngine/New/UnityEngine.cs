@@ -99,13 +99,13 @@ namespace UnityEngine
     public class Collider : Component { }
     public class Transform : Component
     {
-        [Obsolete("Use child.AttachTo(transform, slot) (UnityUpgradable) -> retarget: [UnityEngine] UnityEngine.GameObject.AttachTo(UnityEngine.Transform, System.String)")]
+        [Obsolete("Use child.AttachTo(transform, slot) (UnityUpgradable) -> retarget: [UnityEngine] UnityEngine.GameObject.AttachTo(UnityEngine.Transform, [mscorlib] System.String)")]
         public string Attach(GameObject child, string slot) => throw Gone.Api("Transform.Attach(GameObject, string)");
     }
 
     public static class Application
     {
-        [Obsolete("Use SceneManager.LoadScene (UnityUpgradable) -> [UnityEngine] UnityEngine.SceneManager.LoadScene(System.String)")]
+        [Obsolete("Use SceneManager.LoadScene (UnityUpgradable) -> [UnityEngine] UnityEngine.SceneManager.LoadScene([mscorlib] System.String)")]
         public static string LoadLevel(string name) => throw Gone.Api("Application.LoadLevel(string)");
         [Obsolete("Legacy mode is gone (UnityUpgradable) -> remove:")]
         public static void SetLegacyMode(bool on) => throw Gone.Api("Application.SetLegacyMode(bool)");

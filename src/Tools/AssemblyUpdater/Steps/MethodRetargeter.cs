@@ -24,6 +24,7 @@ namespace AssemblyUpdater.Steps
             PostProcessors.Add(() =>
             {
                 var methodBody = context.AsMethodBody();
+                replacement.HasThis = methodReference.HasThis;
                 var methodDefinition = replacement.Resolve();
 
                 if (!methodReference.HasThis || methodDefinition.IsStatic)

@@ -157,6 +157,7 @@ namespace AssemblyUpdater.Steps
             var resolved = replacement.Resolve();
             if (resolved == null)
             {
+                replacement.HasThis = !replacement.HasThis;
                 resolved = replacement.Resolve();
                 if (resolved == null)
                 {

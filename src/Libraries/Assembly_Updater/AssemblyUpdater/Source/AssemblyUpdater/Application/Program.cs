@@ -128,7 +128,7 @@ namespace AssemblyUpdater.Application
         using (PEReader peReader = new PEReader(file))
         {
           MetadataReader reader = peReader.GetMetadataReader();
-          if (reader.MetadataKind == MetadataKind.Ecma335 && AssemblyUpdaterUtils.IsTargetFrameworkValidOnCurrentOS(reader))
+          if (reader.MetadataKind == System.Reflection.Metadata.MetadataKind.Ecma335 && AssemblyUpdaterUtils.IsTargetFrameworkValidOnCurrentOS(reader))
           {
             foreach (var customAttributeHandle in reader.CustomAttributes)
             {
