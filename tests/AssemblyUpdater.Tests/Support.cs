@@ -61,9 +61,9 @@ namespace AssemblyUpdater.Tests
         }
 
         // Runs an exe under mono in its own folder; returns what it printed.
-        public static string Mono(string exe)
+        public static string Mono(string exe, params string[] args)
         {
-            var info = new ProcessStartInfo("mono", $"\"{exe}\"") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = Path.GetDirectoryName(exe) };
+            var info = new ProcessStartInfo("mono", string.Join(" ", new[] { exe }.Concat(args).Select(a => $"\"{a}\""))) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = Path.GetDirectoryName(exe) };
             using (var process = Process.Start(info))
             {
                 var output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();

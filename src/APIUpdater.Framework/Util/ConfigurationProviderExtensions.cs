@@ -42,7 +42,7 @@ namespace APIUpdater.Framework.Util
         static List<UpdateConfig> ConfigurationsOf(string path, string cachePath, IAPIUpdaterListener listener, string[] searchPaths)
         {
             var resolver = new AssemblyResolver(listener);
-            foreach (var directory in new[] { Path.GetDirectoryName(Path.GetFullPath(path)) }.Concat(searchPaths.SelectMany(SearchDirectories)))
+            foreach (var directory in new[] { Path.GetDirectoryName(Path.GetFullPath(path)) }.Concat(searchPaths))
                 resolver.AddSearchDirectory(directory);
 
             var assembly = AssemblyDefinition.ReadAssembly(path, new ReaderParameters { AssemblyResolver = resolver, InMemory = true });
@@ -219,26 +219,9 @@ namespace APIUpdater.Framework.Util
 
         static void WriteCache(string cacheFile, IEnumerable<UpdateConfig> configs, IAPIUpdaterListener listener)
         {
-            try
-            {
-                Directory.CreateDirectory(Path.GetDirectoryName(cacheFile));
-                var temporary = cacheFile + "." + Guid.NewGuid().ToString("N");
-                File.WriteAllLines(temporary, configs.Select(c => c.ToString()));
-                try
-                {
-                    File.Move(temporary, cacheFile);
-                }
-                catch (IOException)
-                {
-                    File.Delete(temporary); // Another updater wrote it first.
-                }
-
-                listener.Log(LogLevel.Info, "Update configurations cached in '{0}'.", cacheFile);
-            }
-            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
-            {
-                listener.Log(LogLevel.Warning, "Could not write update configuration cache '{0}': {1}", cacheFile, e.Message);
-            }
+            Directory.CreateDirectory(Path.GetDirectoryName(cacheFile));
+            File.WriteAllLines(cacheFile, configs.Select(c => c.ToString()));
+            listener.Log(LogLevel.Info, "Update configurations cached in '{0}'.", cacheFile);
         }
 
         static string Sha1Of(string path)
@@ -248,18 +231,6 @@ namespace APIUpdater.Framework.Util
             {
                 return BitConverter.ToString(sha1.ComputeHash(stream)).Replace("-", "");
             }
-        }
-
-        // A search path starting with '+' stands for its folder and every folder below it that holds dlls.
-        static IEnumerable<string> SearchDirectories(string searchPath)
-        {
-            if (!searchPath.StartsWith("+"))
-                return new[] { searchPath };
-
-            var root = searchPath.Substring(1);
-            return Directory.Exists(root)
-                ? new[] { root }.Concat(Directory.GetFiles(root, "*.dll", SearchOption.AllDirectories).Select(Path.GetDirectoryName)).Distinct()
-                : Enumerable.Empty<string>();
         }
     }
 }

@@ -42,7 +42,7 @@ namespace AssemblyUpdater.Core
             {
                 AssemblyPath = assemblyPath,
                 Configuration = configuration,
-                SearchPaths = assemblySearchPaths
+                SearchPaths = ExpandSearchPaths(assemblySearchPaths).ToArray()
             };
         }
 
