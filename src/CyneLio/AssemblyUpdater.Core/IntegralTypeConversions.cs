@@ -170,7 +170,7 @@ namespace AssemblyUpdater.Steps
         {
             if (from == to)
             {
-                return null; // assume no conversion required
+                return Conversion.NotRequired.OpCodes; // assume no conversion required
             }
             if (!conversions.ContainsKey(to) || !conversions[to].ContainsKey(from))
             {
