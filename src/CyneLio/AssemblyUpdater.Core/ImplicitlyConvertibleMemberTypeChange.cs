@@ -32,6 +32,7 @@ namespace AssemblyUpdater.Steps
             }
             
             inst.Operand = methodReference.CloneWithReturnType(updateContext.Assembly.MainModule.ImportReference(config.ResolvedTargetType));
+            updateContext.Listener.Log(LogLevel.Verbose, "Member type of '{0}' changed to '{1}' in '{2}'.", methodReference.FullName, config.ResolvedTargetType.FullName, context.ReferenceSiteDetails());
 
             PostProcessors.Add(() => ImplicitNumericConversionUpdater.InjectConversionsIfRequired(updateContext, MethodBodyFrom(context), config, inst, methodReference, config.ResolvedTargetType.FullName));
 
