@@ -7,6 +7,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection.Metadata;
 using System.Reflection.PortableExecutable;
+using AssemblyUpdater.Extensions;
 using UnityEditor.Scripting.APIUpdater;
 
 namespace UnityEditor
@@ -63,7 +64,7 @@ namespace UnityEditor
         // As Program.IsUpgradable: a ...MovedFromAttribute, or an ObsoleteAttribute whose message has "(UnityUpgradable)".
         private static bool IsUpgradable(MetadataReader reader, CustomAttribute attribute)
         {
-            var typeName = AttributeTypeName(reader, attribute.Constructor);
+            var typeName = attribute.FullTypeName(reader);
             if (typeName.Contains("MovedFromAttribute"))
                 return true;
             if (typeName != "System.ObsoleteAttribute")
@@ -73,21 +74,6 @@ namespace UnityEditor
             blob.ReadInt16();
             var message = blob.RemainingBytes > 2 ? blob.ReadSerializedString() : null;
             return message != null && message.IndexOf("(UnityUpgradable)", StringComparison.InvariantCultureIgnoreCase) >= 0;
-        }
-
-        private static string AttributeTypeName(MetadataReader reader, EntityHandle constructor)
-        {
-            if (constructor.Kind == HandleKind.MethodDefinition)
-            {
-                var type = reader.GetTypeDefinition(reader.GetMethodDefinition((MethodDefinitionHandle)constructor).GetDeclaringType());
-                return reader.GetString(type.Namespace) + "." + reader.GetString(type.Name);
-            }
-
-            var parent = reader.GetMemberReference((MemberReferenceHandle)constructor).Parent;
-            if (parent.Kind != HandleKind.TypeReference)
-                return "";
-            var reference = reader.GetTypeReference((TypeReferenceHandle)parent);
-            return reader.GetString(reference.Namespace) + "." + reader.GetString(reference.Name);
         }
     }
 }

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Mono.Cecil;
@@ -33,8 +34,10 @@ namespace AssemblyUpdater.Tests
 
         public bool References(string assembly) => Module.AssemblyReferences.Any(r => r.Name == assembly);
 
-        public bool Calls(string method) => Module.GetTypes().SelectMany(t => t.Methods).Where(m => m.HasBody)
-            .SelectMany(m => m.Body.Instructions).Any(i => (i.Operand as MethodReference)?.Name == method);
+        public IEnumerable<Instruction> CallsOf(string method) => Module.GetTypes().SelectMany(t => t.Methods).Where(m => m.HasBody)
+            .SelectMany(m => m.Body.Instructions).Where(i => (i.Operand as MethodReference)?.Name == method);
+
+        public bool Calls(string method) => CallsOf(method).Any();
     }
 
     public class GameUpdateTests : IClassFixture<UpdatedGame>
@@ -122,8 +125,7 @@ namespace AssemblyUpdater.Tests
         public void ConvertsTheNewMemberTypeBackToTheFormerOne()
         {
             Assert.Equal("2002", game.Answer("member-type"));
-            var call = game.Module.GetTypes().SelectMany(t => t.Methods).Where(m => m.HasBody).SelectMany(m => m.Body.Instructions)
-                .Single(i => (i.Operand as MethodReference)?.Name == "get_id");
+            var call = game.CallsOf("get_id").Single();
             Assert.Equal("System.Int32", ((MethodReference)call.Operand).ReturnType.FullName);
             Assert.Equal(OpCodes.Conv_I8, call.Next.OpCode);
         }
