@@ -71,12 +71,12 @@ public static class Program
             Assert.Empty(Directory.GetFiles(folder, "*.out"));
         }
 
-        // Engine.dll before and after a change of Api.Get, and a client of the first one.
-        static (string Client, string NewEngine) Provider(string before, string after)
+        // Engine.dll before and after a change of Api.Get (or of what `use` calls), and a client of the first one.
+        static (string Client, string NewEngine) Provider(string before, string after, string use = "Api.Get()")
         {
             var folder = Support.TempFolder();
             var old = Support.Compile(Path.Combine(folder, "Engine.dll"), before);
-            var client = Support.Compile(Path.Combine(folder, "Client.exe"), "public static class Program { public static void Main() { System.Console.WriteLine(Api.Get()); } }", old);
+            var client = Support.Compile(Path.Combine(folder, "Client.exe"), "public static class Program { public static void Main() { System.Console.WriteLine(" + use + "); } }", old);
             File.Delete(old);
             return (client, Support.Compile(Path.Combine(Support.TempFolder(), "Engine.dll"), after));
         }
@@ -106,6 +106,47 @@ public static class Program
 
             Assert.Equal(11, Support.Update(client, output, engine, Path.GetDirectoryName(engine)).Code);
             Assert.Equal("2", Support.Mono(output).Trim());
+        }
+
+        [Fact]
+        public void ARuleNamingAnAssemblyThatIsNotFoundCancelsTheRun()
+        {
+            var (client, engine) = Provider(
+                "public class Api { public static string Get() { return \"old\"; } }",
+                "public class Api { [System.Obsolete(\"(UnityUpgradable) -> [Missing] Other.Get()\")] public static string Get() { return \"old\"; } }");
+
+            var run = Support.Update(client, client + ".out", engine, Path.GetDirectoryName(engine));
+
+            Assert.Equal(130, run.Code);
+            Assert.Contains("[Error] Could not resolve assembly 'Missing' referenced in configuration", run.Output);
+        }
+
+        [Fact]
+        public void AChainedRuleGetsItsExtraPassThoughALaterUpdateNeedsNone()
+        {
+            var (client, engine) = Provider(
+                "public class Api { public static string A() { return \"A\"; } public static string X() { return \"X\"; } }",
+                @"public class Api { [System.Obsolete(""(UnityUpgradable) -> B"")] public static string A() { return ""A""; } [System.Obsolete(""(UnityUpgradable) -> C"")] public static string B() { return ""B""; }
+                  public static string C() { return ""C""; } [System.Obsolete(""(UnityUpgradable) -> Y"")] public static string X() { return ""X""; } public static string Y() { return ""Y""; } }",
+                "Api.A() + Api.X()");
+            var output = Path.Combine(Path.GetDirectoryName(engine), "Client.exe");
+
+            Assert.Equal(11, Support.Update(client, output, engine, Path.GetDirectoryName(engine)).Code);
+            Assert.Equal("CY", Support.Mono(output).Trim());
+        }
+
+        [Fact]
+        public void RetargetsACallOfThreeArgumentsToItsFirst()
+        {
+            var (client, engine) = Provider(
+                "public class Api { public string Put(Item item, string a, string b) { return \"old\"; } } public class Item { }",
+                @"public class Api { [System.Obsolete(""(UnityUpgradable) -> retarget: [Engine] Item.Take(Api, [mscorlib] System.String, [mscorlib] System.String)"")] public string Put(Item item, string a, string b) { return ""old""; } }
+                  public class Item { public string Take(Api api, string a, string b) { return a + b + (api != null); } }",
+                "new Api().Put(new Item(), \"a\", \"b\")");
+            var output = Path.Combine(Path.GetDirectoryName(engine), "Client.exe");
+
+            Assert.Equal(11, Support.Update(client, output, engine, Path.GetDirectoryName(engine)).Code);
+            Assert.Equal("abTrue", Support.Mono(output).Trim());
         }
     }
 }

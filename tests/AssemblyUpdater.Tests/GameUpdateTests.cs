@@ -64,6 +64,18 @@ namespace AssemblyUpdater.Tests
         }
 
         [Fact]
+        public void UpdatesInPlaceAndFindsItUpToDateThoughAGivenProviderIsNotReferenced()
+        {
+            var path = System.IO.Path.Combine(Support.TempFolder(), "Game.exe");
+            File.Copy(Support.Game, path);
+            var unreferenced = System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "Mono.Cecil.dll");
+            var args = new[] { "update", "--assembly", path, "--output", path, "--api-version", "2.0", "--config-providers", Support.NewEngine, unreferenced, "--search-paths", System.IO.Path.GetDirectoryName(Support.NewEngine) };
+
+            Assert.Equal(11, Support.Run(args).Code);
+            Assert.Equal(9, Support.Run(args).Code);
+        }
+
+        [Fact]
         public void MovesATypeToAnotherNamespace()
         {
             Assert.Equal("new engine: UnityEngine.Grid", game.Answer("moved-namespace"));
@@ -119,6 +131,18 @@ namespace AssemblyUpdater.Tests
             Assert.Equal("returned", game.Answer("remove-static"));
             Assert.Equal("returned", game.Answer("remove-instance"));
             Assert.False(game.Calls("SetLegacyMode") || game.Calls("SetLegacyFlags"));
+        }
+
+        [Fact]
+        public void KeepsTheCodePutBeforeACallOnTheWayOfABranchToIt()
+        {
+            Assert.Equal("new engine: SceneManager.GetActiveSceneName()", game.Answer("instance-to-static-branch"));
+            Assert.Equal("new engine: GameObject(Sword).AttachTo(Player, hand)", game.Answer("retarget-branch"));
+            Assert.Equal("null", game.Answer("string-based-branch"));
+            Assert.Contains("APIUpdaterRuntimeHelpers: GetComponent(\"Collider\") on Player not resolved", game.Output);
+            Assert.Equal("returned", game.Answer("remove-static-branch"));
+            Assert.Equal("returned", game.Answer("remove-instance-branch"));
+            Assert.Equal("new engine: GameObject.SendMessage(hello)", game.Answer("remove-parameters-branch"));
         }
 
         [Fact]

@@ -199,8 +199,8 @@ namespace APIUpdater.Framework.Configuration
             var genericArguments = SpecText.TrailingList(ref text, '>') ?? new List<string>();
 
             var dot = SpecText.LastIndexOf(text, '.');
-            if (dot > 0 && text[dot - 1] == '.')
-                dot--; // .ctor, .cctor
+            if (dot == 0 || dot > 0 && text[dot - 1] == '.')
+                dot--; // .ctor, .cctor (a bare one has no declaring type)
 
             var declaringType = dot < 0 ? TypeReferenceSpec.Wildcard : TypeReferenceSpec.Parse(text.Substring(0, dot));
             return new MemberReferenceSpec(declaringType, text.Substring(dot + 1).Trim(), elementType, parameters != null, parameters) { GenericArguments = genericArguments };

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 
 namespace UnityEditor.Scripting.APIUpdater
@@ -15,7 +16,21 @@ namespace UnityEditor.Scripting.APIUpdater
 
         public static AssemblyDependencyGraph LoadFrom(Stream stream)
         {
-            return (AssemblyDependencyGraph)new BinaryFormatter().Deserialize(stream);
+            return (AssemblyDependencyGraph)new BinaryFormatter { Binder = new GraphTypesOnly() }.Deserialize(stream);
+        }
+
+        // Binds only the graph's own types, so that a file from elsewhere can make no other object.
+        class GraphTypesOnly : SerializationBinder
+        {
+            static readonly Type[] Allowed = { typeof(AssemblyDependencyGraph), typeof(DependencyEntry), typeof(List<DependencyEntry>) };
+
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                var type = Type.GetType($"{typeName}, {assemblyName}");
+                if (!Allowed.Contains(type))
+                    throw new SerializationException($"'{typeName}' is not a type of the dependency graph.");
+                return type;
+            }
         }
 
         public void SaveTo(Stream stream)

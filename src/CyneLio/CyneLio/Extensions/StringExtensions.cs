@@ -28,7 +28,7 @@ namespace AssemblyUpdater.Extensions
             }
 
             // The assembly is considered up to date if it has an enabled attribute with the Current Unity version and Config Hash
-            var hashes = HashesFor(extraAssemblyConfigurationPaths);
+            var hashes = HashesFor(assembly.ReferencedAssembliesWithUpdatedAPIs(extraAssemblyConfigurationPaths));
             if (assembly.GetCompatibilityVersionFrom(version, hashes) != null)
             {
                 return AssemblyObsoleteAPIUsageState.MarkedAsUptoDate;

@@ -30,6 +30,7 @@ namespace AssemblyUpdater.Steps
 
             PostProcessors.Add(() =>
             {
+                var previous = inst.Previous;
                 // Pop stack for method level, ensure `this` and param's are removed properly.
                 foreach (ParameterDefinition p in methodReference.Parameters.Reverse())
                 {
@@ -42,6 +43,7 @@ namespace AssemblyUpdater.Steps
                 if (!methodReference.HasThis)
                 {
                     il.Remove(inst);
+                    methodBody.RedirectBranches(inst, previous);
                     return;
                 }
 
@@ -49,6 +51,7 @@ namespace AssemblyUpdater.Steps
                 methodBody.Variables.Add(variableDefinition);
                 Instruction newLoadVariable = Instruction.Create(OpCodes.Stloc, variableDefinition);
                 il.Replace(inst, newLoadVariable);
+                methodBody.RedirectBranches(inst, previous);
                 
                 updateContext.Listener.Log(LogLevel.Verbose, "Reference to member {0} removed from method {1}.", methodReference.FullName, methodDefinition.FullName);
             });

@@ -31,6 +31,7 @@ namespace AssemblyUpdater.Steps
                     return;
                 
                 var il = methodBody.GetILProcessor();
+                var previous = inst.Previous;
 
                 // Tho workflow is as follows:
                 //
@@ -44,12 +45,14 @@ namespace AssemblyUpdater.Steps
                 VariableDefinition loadedObject = PopCallTargetReferenceFromStack(methodReference, inst, il);
                 
                 // il.Create the object back on the stack 
-                il.InsertBefore(inst, il.Create(OpCodes.Ldloc, temporaryParams[1]));
+                il.InsertBefore(inst, il.Create(OpCodes.Ldloc, temporaryParams.Last()));
                 // load the stored call target
                 il.InsertBefore(inst, il.Create(OpCodes.Ldloc, loadedObject));
 
                 // il.Create the arguments back on the stack
-                il.InsertBefore(inst, il.Create(OpCodes.Ldloc, temporaryParams[0]));
+                foreach (var parameter in temporaryParams.Take(temporaryParams.Count - 1).Reverse())
+                    il.InsertBefore(inst, il.Create(OpCodes.Ldloc, parameter));
+                methodBody.RedirectBranches(inst, previous);
                 
                 // Point the call at the replacement method.
                 inst.Operand = updateContext.Assembly.MainModule.ImportReference(replacement);

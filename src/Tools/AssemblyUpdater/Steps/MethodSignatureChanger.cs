@@ -39,6 +39,7 @@ namespace AssemblyUpdater.Steps
             
                 var methodBody = ((MethodDefinition)context.Parent.Data).Body;
                 var il = methodBody.GetILProcessor();
+                var previous = ilCall.Previous;
 
                 var temporaryParams = new List<VariableDefinition>();
                 for (var i = methodReference.Parameters.Count - 1; i >= 0; i --)
@@ -57,6 +58,7 @@ namespace AssemblyUpdater.Steps
             
                 foreach (var loadVariable in temporaryParams.AsEnumerable().Reverse())
                     il.InsertBefore(ilCall, il.Create(OpCodes.Ldloc, loadVariable));
+                methodBody.RedirectBranches(ilCall, previous);
 
                 // throw error if we somehow can't resolve.
                 if (newMethodRef.Resolve() is null)

@@ -89,6 +89,7 @@ namespace AssemblyUpdater.Core
                 var readParameters = new ReaderParameters
                 {
                     AssemblyResolver = resolver,
+                    InMemory = mode == FileAccess.ReadWrite,
                     SymbolReaderProvider = CecilExtensions.SymbolReaderProviderFor(assemblyPath)
                 };
                 var assemblyDefinition = AssemblyDefinition.ReadAssembly(assemblyPath, readParameters);

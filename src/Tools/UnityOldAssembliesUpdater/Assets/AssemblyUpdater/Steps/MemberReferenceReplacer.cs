@@ -82,6 +82,8 @@ namespace AssemblyUpdater.Steps
 
             string memberName = configuredReplacement.Target.MemberName;
             var resolvedTargetType = ResolvedTargetType(configuredReplacement, fieldReference);
+            if (resolvedTargetType == null)
+                return;
 
             var replacedFieldType = fieldReference.Module.ImportReference(ResolvePossibleMappedType(fieldReference.FieldType));
             var finalField = new FieldReference(memberName, replacedFieldType, updateContext.Assembly.MainModule.ImportReference(resolvedTargetType));
@@ -173,10 +175,13 @@ namespace AssemblyUpdater.Steps
 
                 if (originalReference.HasThis && resolved.IsStatic)
                 {
+                    var original = inst;
+                    var previous = inst.Previous;
                     if (!resolved.IsExtensionMethod() && configuredReplacement.Target.IsMethod)
                         il.InsertBefore(inst, Instruction.Create(OpCodes.Pop));
 
                     inst = ReplaceInstanceMemberWithStatic(inst, il, replacement);
+                    caller.RedirectBranches(original, previous);
                 }
                 else
                 {
@@ -269,7 +274,7 @@ namespace AssemblyUpdater.Steps
 
             var resolvedTypeReference = ResolveTypeDefinition(implicitlyResolvedTypeReference.GetElementType());
 
-            if (originalMember.DeclaringType.IsGenericInstance)
+            if (resolvedTypeReference != null && originalMember.DeclaringType.IsGenericInstance)
             {
                 var originalRef = (GenericInstanceType)originalMember.DeclaringType;
                 return updateContext.Assembly.MainModule.ImportReference(resolvedTypeReference.MakeGenericInstanceType(originalRef.GenericArguments.ToArray()));
@@ -291,7 +296,7 @@ namespace AssemblyUpdater.Steps
 
         MethodReference ResolveReplacement(MemberReferenceReplacementConfig replacement, TypeReference targetType, MethodReference originalMethod)
         {
-            var typeDefinition = targetType.Resolve();
+            var typeDefinition = targetType?.Resolve();
             if (typeDefinition == null)
                 return null;
 

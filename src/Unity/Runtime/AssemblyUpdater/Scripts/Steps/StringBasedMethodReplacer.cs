@@ -42,8 +42,8 @@ namespace AssemblyUpdater.Steps
             //
             // Due to working with visitor context's we may need to resolve types from the
             // scope of the caller chain.
-            TypeReference? t = currentInstruction.Previous.OpCode != OpCodes.Ldstr
-                ? null // <- The Load Type instruction must load the user string.
+            TypeReference? t = currentInstruction.Previous.OpCode != OpCodes.Ldstr || methodBody.Instructions.Any(i => i.Operand == currentInstruction)
+                ? null // <- The Load Type instruction must load the user string, and no branch may jump past it.
                 : ResolveTypeFromString(configEntry.TargetNamespace,
                                         (string)currentInstruction.Previous.Operand,
                                         methodReference,
@@ -108,6 +108,7 @@ namespace AssemblyUpdater.Steps
                 methodBody.Variables.Add(tempStringVariable);
             
                 var ilProcessor = methodBody.GetILProcessor();
+                var previous = instruction.Previous;
             
                 // Store the string and the call target on the stack in temporary variables,
                 // then load the call target back.
@@ -158,6 +159,7 @@ namespace AssemblyUpdater.Steps
 
                 ilProcessor.Replace(instruction,
                     ilProcessor.Create(OpCodes.Call, warningMethod));
+                methodBody.RedirectBranches(instruction, previous);
 
                 updateContext.Listener.Log(LogLevel.Verbose, "Member reference to '{0}' replaced with '{1}' in method '{2}'.", methodReference.FullName, warningMethod.FullName, methodBody.Method.FullName);
             });

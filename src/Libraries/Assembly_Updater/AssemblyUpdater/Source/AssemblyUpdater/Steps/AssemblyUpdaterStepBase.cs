@@ -36,7 +36,7 @@ namespace AssemblyUpdater.Steps
     protected void ReportUpdateApplied(bool requiresAnotherPass = false)
     {
       updateContext.RequireUpdate = true;
-      updateContext.RequiresAnotherPass = requiresAnotherPass;
+      updateContext.RequiresAnotherPass |= requiresAnotherPass;
     }
 
     protected IMetadataScope ResolveResolvingScope(TypeReferenceSpec target, IMetadataScope sourceScope)
@@ -52,7 +52,7 @@ namespace AssemblyUpdater.Steps
         updateContext.Cancel = true;
       }
 
-      return resolved.MainModule;
+      return resolved?.MainModule;
     }
 
     protected TypeSystem TypeSystem { get { return updateContext.Assembly.MainModule.TypeSystem; } }
