@@ -81,6 +81,14 @@ public static class Program
             return (client, Support.Compile(Path.Combine(Support.TempFolder(), "Engine.dll"), after));
         }
 
+        // Updates the client into the new engine's folder (exit code 11) and returns what it then prints.
+        static string UpdatedClientPrints(string client, string engine)
+        {
+            var output = Path.Combine(Path.GetDirectoryName(engine), "Client.exe");
+            Assert.Equal(11, Support.Update(client, output, engine, Path.GetDirectoryName(engine)).Code);
+            return Support.Mono(output).Trim();
+        }
+
         [Fact]
         public void AMemberTypeChangeOfANonPrimitiveTypeCancelsTheRun()
         {
@@ -102,10 +110,7 @@ public static class Program
             var (client, engine) = Provider(
                 "public class Api { public static int Get() { return 1; } }",
                 "public class Api { [System.Obsolete(\"(UnityUpgradable) -> [Engine] Other.Get() : [mscorlib] System.Int32\")] public static int Get() { return 1; } } public class Other { public static int Get() { return 2; } }");
-            var output = Path.Combine(Path.GetDirectoryName(engine), "Client.exe");
-
-            Assert.Equal(11, Support.Update(client, output, engine, Path.GetDirectoryName(engine)).Code);
-            Assert.Equal("2", Support.Mono(output).Trim());
+            Assert.Equal("2", UpdatedClientPrints(client, engine));
         }
 
         [Fact]
@@ -129,10 +134,7 @@ public static class Program
                 @"public class Api { [System.Obsolete(""(UnityUpgradable) -> B"")] public static string A() { return ""A""; } [System.Obsolete(""(UnityUpgradable) -> C"")] public static string B() { return ""B""; }
                   public static string C() { return ""C""; } [System.Obsolete(""(UnityUpgradable) -> Y"")] public static string X() { return ""X""; } public static string Y() { return ""Y""; } }",
                 "Api.A() + Api.X()");
-            var output = Path.Combine(Path.GetDirectoryName(engine), "Client.exe");
-
-            Assert.Equal(11, Support.Update(client, output, engine, Path.GetDirectoryName(engine)).Code);
-            Assert.Equal("CY", Support.Mono(output).Trim());
+            Assert.Equal("CY", UpdatedClientPrints(client, engine));
         }
 
         [Fact]
@@ -143,10 +145,7 @@ public static class Program
                 @"public class Api { [System.Obsolete(""(UnityUpgradable) -> retarget: [Engine] Item.Take(Api, [mscorlib] System.String, [mscorlib] System.String)"")] public string Put(Item item, string a, string b) { return ""old""; } }
                   public class Item { public string Take(Api api, string a, string b) { return a + b + (api != null); } }",
                 "new Api().Put(new Item(), \"a\", \"b\")");
-            var output = Path.Combine(Path.GetDirectoryName(engine), "Client.exe");
-
-            Assert.Equal(11, Support.Update(client, output, engine, Path.GetDirectoryName(engine)).Code);
-            Assert.Equal("abTrue", Support.Mono(output).Trim());
+            Assert.Equal("abTrue", UpdatedClientPrints(client, engine));
         }
     }
 }
