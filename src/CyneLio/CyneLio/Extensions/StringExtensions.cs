@@ -22,13 +22,14 @@ namespace AssemblyUpdater.Extensions
         public static AssemblyObsoleteAPIUsageState IsPotentialCandidateForUpdating(this AssemblyDefinition assembly, string version, IEnumerable<string> extraAssemblyConfigurationPaths)
         {
             // Assemblies who don't have any references to assemblies with updated APIs are not considered candidates and don't need the attribute
-            if (assembly.ReferencedAssembliesWithUpdatedAPIs(extraAssemblyConfigurationPaths).Count == 0)
+            var referencedConfigurationPaths = assembly.ReferencedAssembliesWithUpdatedAPIs(extraAssemblyConfigurationPaths);
+            if (referencedConfigurationPaths.Count == 0)
             {
                 return AssemblyObsoleteAPIUsageState.NoReferencesToAssembliesWithUpdaterConfig;
             }
 
             // The assembly is considered up to date if it has an enabled attribute with the Current Unity version and Config Hash
-            var hashes = HashesFor(assembly.ReferencedAssembliesWithUpdatedAPIs(extraAssemblyConfigurationPaths));
+            var hashes = HashesFor(referencedConfigurationPaths);
             if (assembly.GetCompatibilityVersionFrom(version, hashes) != null)
             {
                 return AssemblyObsoleteAPIUsageState.MarkedAsUptoDate;
