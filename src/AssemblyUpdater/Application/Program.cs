@@ -36,7 +36,7 @@ namespace AssemblyUpdater.Application
             var context = AssemblyUpdaterContext.From(o.Assembly, SearchPathsFrom(o.AssemblySearchFolders).ToArray(), logger);
             if (AssemblyIsUpToDate(context, o.APIVersion, o.ConfigurationProviders))
             {
-              returnValue = 9;
+              returnValue = ReturnValues.UpToDate;
               return;
             }
             returnValue = UpdateAssembly(o, context);
@@ -54,21 +54,21 @@ namespace AssemblyUpdater.Application
             logger.Log(LogLevel.Informational, $"Showing dependency graph stored in '{inputPath}'.");
             returnValue = ShowDependencyGraph(inputPath, o.ExcludeNonUpdateConfigs);
           })
-          .WithNotParsed(errs => returnValue = 129);
+          .WithNotParsed(errs => returnValue = ReturnValues.InvalidCommandLine);
 
-        return (int)returnValue;
+        return returnValue;
       }
       catch (Exception e)
       {
         Console.Error.WriteLine(e);
-        return 131;
+        return ReturnValues.InternalError;
       }
     }
 
     static int ShowDependencyGraph(string dependencyGraphFilePath, bool excludeNonUpdateConfigs)
     {
       DependencyGraphHandler.Show(dependencyGraphFilePath, excludeNonUpdateConfigs);
-      return 0;
+      return ReturnValues.Success;
     }
 
     static int UpdateAssembly(UpdateOptions config, AssemblyUpdaterContext context)
@@ -81,12 +81,12 @@ namespace AssemblyUpdater.Application
 
       if (context.Cancel)
       {
-        return 130;
+        return ReturnValues.OperationCancelled;
       }
 
       if (!context.RequireUpdate)
       {
-        return 0;
+        return ReturnValues.Success;
       }
 
       using (var stream = File.Open(config.OutputPath.Trim(), FileMode.Create, FileAccess.Write, FileShare.ReadWrite))
@@ -99,7 +99,7 @@ namespace AssemblyUpdater.Application
         context.Assembly.Write(stream, writerParameters);
       }
 
-      return 11;
+      return ReturnValues.UpdatesApplied;
     }
 
     static ConfigurationProvider ConfigurationProviderFrom(
@@ -136,7 +136,7 @@ namespace AssemblyUpdater.Application
               if (IsUpgradable(reader, attribute))
               {
                 logger.Log(LogLevel.Informational, $"Assembly {assemblyPath} publishes update configurations.");
-                return 10;
+                return ReturnValues.ContainsUpdaterConfigurations;
               }
             }
           }
@@ -144,7 +144,7 @@ namespace AssemblyUpdater.Application
       }
 
       logger.Log(LogLevel.Informational, $"Assembly {assemblyPath} does not publish update configurations.");
-      return 0;
+      return ReturnValues.Success;
     }
 
     static bool IsUpgradable(MetadataReader reader, System.Reflection.Metadata.CustomAttribute entry)
