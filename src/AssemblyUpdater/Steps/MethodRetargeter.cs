@@ -33,7 +33,7 @@ namespace AssemblyUpdater.Steps
                 var il = methodBody.GetILProcessor();
                 var previous = inst.Previous;
 
-                // Tho workflow is as follows:
+                // The workflow is as follows:
                 //
                 // - Pop invoke parameters to Temp Vars
                 // - Pop loaded Temp Var from stack
@@ -44,12 +44,12 @@ namespace AssemblyUpdater.Steps
 
                 VariableDefinition loadedObject = PopCallTargetReferenceFromStack(methodReference, inst, il);
                 
-                // il.Create the object back on the stack 
+                // Push the first argument, the new call target, back on the stack
                 il.InsertBefore(inst, il.Create(OpCodes.Ldloc, temporaryParams.Last()));
                 // load the stored call target
                 il.InsertBefore(inst, il.Create(OpCodes.Ldloc, loadedObject));
 
-                // il.Create the arguments back on the stack
+                // Push the remaining arguments back on the stack
                 foreach (var parameter in temporaryParams.Take(temporaryParams.Count - 1).Reverse())
                     il.InsertBefore(inst, il.Create(OpCodes.Ldloc, parameter));
                 methodBody.RedirectBranches(inst, previous);
