@@ -209,8 +209,7 @@ namespace AssemblyUpdater.Steps
 
         private TypeReference ApplyTypeReferenceUpdating(TypeReferenceUpdateConfig config, TypeReference typeReference)
         {
-            var potentiallyAdjustedResolvingScope = config.Target;
-            var resolvingScopeToUse = ResolveResolvingScope(potentiallyAdjustedResolvingScope, typeReference.Scope);
+            var resolvingScopeToUse = ResolveResolvingScope(config.Target, typeReference.Scope);
 
             var type = config.Target.AsTypeReference(typeReference.Module, resolvingScopeToUse).Resolve();
             if (type == null)
