@@ -100,20 +100,18 @@ namespace AssemblyUpdater.Extensions
 
         public static IList<string> ReferencedAssembliesWithUpdatedAPIs(this AssemblyDefinition assembly, IEnumerable<string> configurationProviders)
         {
-            var configAssemblies = configurationProviders;
-
             var references = from m in assembly.Modules
                 from assemblyRef in m.AssemblyReferences
                 select assemblyRef.Name;
 
-            return (from candidate in configAssemblies
+            return (from candidate in configurationProviders
                 where references.Contains(Path.GetFileNameWithoutExtension(candidate))
                 select candidate).ToList();
         }
 
         public static IEnumerable<string> HashesFor(this IEnumerable<string> extraAssemblyConfigurationPaths)
         {
-            var md5File = new List<string>();
+            var fileHashes = new List<string>();
             using (SHA1 sha1 = SHA1.Create())
             {
                 var sb = new StringBuilder();
@@ -124,10 +122,10 @@ namespace AssemblyUpdater.Extensions
                         byte[] hash = sha1.ComputeHash(fs);
                         sb.AppendFormat("{0}:{1}", Path.GetFileNameWithoutExtension(filePath), System.BitConverter.ToString(hash).Replace("-", ""));
                     }
-                    md5File.Add(sb.ToString());
+                    fileHashes.Add(sb.ToString());
                     sb.Clear();
                 } 
-                return md5File;
+                return fileHashes;
             }
         }
 

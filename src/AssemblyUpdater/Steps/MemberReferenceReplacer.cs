@@ -113,8 +113,8 @@ namespace AssemblyUpdater.Steps
             if (methodReference.HasGenericParameters)
                 methodToFind.GenericArguments = methodReference.GenericParameters.Select(ga => ga.Name).ToList();
 
-            var _ConfiguredUpdates = ConfiguredUpdates.Where(c => c.Source.IsMethod);
-            var result = _ConfiguredUpdates.SingleOrDefault(c => c.Source.Matches(methodToFind));
+            var candidateUpdates = ConfiguredUpdates.Where(c => c.Source.IsMethod);
+            var result = candidateUpdates.SingleOrDefault(c => c.Source.Matches(methodToFind));
 
             return result;
         }
@@ -135,8 +135,8 @@ namespace AssemblyUpdater.Steps
 
             var propertyReferenceSpec = new MemberReferenceSpec(method.DeclaringType.AsReferenceSpec(), property.Name, property.PropertyType.AsReferenceSpec(), false, new TypeReferenceSpec[0]);
 
-            var _ConfiguredUpdates = ConfiguredUpdates.Where(c => !c.Source.IsMethod);
-            var result = _ConfiguredUpdates.SingleOrDefault(c => c.Source.Matches(propertyReferenceSpec));
+            var candidateUpdates = ConfiguredUpdates.Where(c => !c.Source.IsMethod);
+            var result = candidateUpdates.SingleOrDefault(c => c.Source.Matches(propertyReferenceSpec));
             return result;
         }
 
@@ -149,8 +149,8 @@ namespace AssemblyUpdater.Steps
 
             var eventSpec = new MemberReferenceSpec(method.DeclaringType.AsReferenceSpec(), evt.Name, evt.EventType.AsReferenceSpec(), false, new TypeReferenceSpec[0]);
 
-            var _ConfiguredUpdates = ConfiguredUpdates.Where(c => !c.Source.IsMethod);
-            var result = _ConfiguredUpdates.SingleOrDefault(c => c.Source.Matches(eventSpec));
+            var candidateUpdates = ConfiguredUpdates.Where(c => !c.Source.IsMethod);
+            var result = candidateUpdates.SingleOrDefault(c => c.Source.Matches(eventSpec));
             return result;
         }
 
@@ -211,29 +211,29 @@ namespace AssemblyUpdater.Steps
             return replacedGenericInstanceMethod;
         }
 
-        TypeDefinition ResolveIgnoringAssemblyResolutionFailures(TypeReference tbr)
+        TypeDefinition ResolveIgnoringAssemblyResolutionFailures(TypeReference typeReference)
         {
-            var assemblyName = tbr.Scope as AssemblyNameReference;
+            var assemblyName = typeReference.Scope as AssemblyNameReference;
             if (assemblyName != null && assemblyName.IsWindowsRuntime)
                 return null;
 
             try
             {
-                return tbr.GetElementType().Resolve();
+                return typeReference.GetElementType().Resolve();
             }
             catch(AssemblyResolutionException)
             {
-                updateContext.Listener.Log(LogLevel.Error, "Failed to resolve assembly {0} when resolving type {1}.", assemblyName.FullName, tbr.FullName);
+                updateContext.Listener.Log(LogLevel.Error, "Failed to resolve assembly {0} when resolving type {1}.", assemblyName.FullName, typeReference.FullName);
             }
             return null;
         }
 
         void RebalanceStackIfNeeded(MethodReference methodReference, MethodReference resolvedReplacement, ILProcessor il, Instruction insertPoint)
         {
-            var resultTypeReference = updateContext.Assembly.MainModule.TypeSystem.Void;
+            var voidTypeReference = updateContext.Assembly.MainModule.TypeSystem.Void;
 
-            if (methodReference.ReturnType.FullName == resultTypeReference.FullName &&
-                resolvedReplacement.ReturnType.FullName != resultTypeReference.FullName)
+            if (methodReference.ReturnType.FullName == voidTypeReference.FullName &&
+                resolvedReplacement.ReturnType.FullName != voidTypeReference.FullName)
                 il.InsertAfter(insertPoint, Instruction.Create(OpCodes.Pop));
         }
 
@@ -246,9 +246,9 @@ namespace AssemblyUpdater.Steps
             }
             else
             {
-                var ldloc = Instruction.Create(OpCodes.Call, updateContext.Assembly.MainModule.ImportReference(resolvedTarget));
-                ilProcessor.Replace(inst, ldloc);
-                inst = ldloc;
+                var call = Instruction.Create(OpCodes.Call, updateContext.Assembly.MainModule.ImportReference(resolvedTarget));
+                ilProcessor.Replace(inst, call);
+                inst = call;
             }
 
             return inst;
@@ -380,9 +380,9 @@ namespace AssemblyUpdater.Steps
             }
         }
 
-        TypeReference ResolveCecilTypeReference(TypeReference tbm, MethodReference replacement)
+        TypeReference ResolveCecilTypeReference(TypeReference typeReference, MethodReference replacement)
         {
-            var tr = tbm.GetElementType() ?? tbm;
+            var tr = typeReference.GetElementType() ?? typeReference;
             var genericParameterType = tr as GenericParameter;
             if (genericParameterType != null)
             {
@@ -391,7 +391,7 @@ namespace AssemblyUpdater.Steps
                 else
                     return replacement.DeclaringType.GetElementType().GenericParameters[genericParameterType.Position];
             }
-            return ResolvePossibleMappedType(ResolveTypeDefinition(tbm));
+            return ResolvePossibleMappedType(ResolveTypeDefinition(typeReference));
         }
 
         static void AddGenericParametersTo(MethodReference reference, IEnumerable<string> genericParameters)

@@ -20,8 +20,8 @@ namespace AssemblyUpdater.Steps
             if (typeReference.IsDefinition)
                 return;
 
-            var tbf = typeReference.AsReferenceSpec();
-            var config = updateContext.Configuration.MoveToNamespace.FirstOrDefault(cfg => cfg.Source.Matches(tbf));
+            var typeReferenceSpec = typeReference.AsReferenceSpec();
+            var config = updateContext.Configuration.MoveToNamespace.FirstOrDefault(cfg => cfg.Source.Matches(typeReferenceSpec));
 
             if (config == null)
                 return;
@@ -271,14 +271,14 @@ namespace AssemblyUpdater.Steps
             return true;
         }
 
-        private IMetadataScope AddReferenceIfRequired(AssemblyNameReference tbf)
+        private IMetadataScope AddReferenceIfRequired(AssemblyNameReference assemblyNameReference)
         {
-            var found = updateContext.Assembly.MainModule.AssemblyReferences.FirstOrDefault(ar => ar.FullName == tbf.FullName);
+            var found = updateContext.Assembly.MainModule.AssemblyReferences.FirstOrDefault(ar => ar.FullName == assemblyNameReference.FullName);
             if (found != null)
                 return found;
 
-            updateContext.Assembly.MainModule.AssemblyReferences.Add(tbf);
-            return tbf;
+            updateContext.Assembly.MainModule.AssemblyReferences.Add(assemblyNameReference);
+            return assemblyNameReference;
         }
 
         protected override void Visit(CustomAttribute customAttribute, Context context)

@@ -95,7 +95,7 @@ namespace AssemblyUpdater.Steps
             
                 MethodReference warningMethod = updateContext.Assembly.MainModule.ImportReference(runtimeHelperDef.Methods
                     .Single(m => m.Name == methodReference.Name
-                                 && ((ParameterReference)m.Parameters[0]).ParameterType.FullName == methodReference.DeclaringType.FullName));
+                                 && m.Parameters[0].ParameterType.FullName == methodReference.DeclaringType.FullName));
             
                 // Store the call target in a temporary variable, for passing into the
                 // method call.
@@ -196,7 +196,7 @@ namespace AssemblyUpdater.Steps
         }
 
         private TypeReference? ResolveTypeFromStringInternal(
-            string config,
+            string configuredNamespace,
             string typeName,
             IEnumerable<IMetadataScope> resolutionScopes)
         {
@@ -205,7 +205,7 @@ namespace AssemblyUpdater.Steps
             // Find the first valid scoped type for the string representing the complete type
             // name.
             return resolutionScopes
-                .Select(scope => ResolveTypeReferenceIn(config, typeSpec, scope))
+                .Select(scope => ResolveTypeReferenceIn(configuredNamespace, typeSpec, scope))
                 .FirstOrDefault(resolved => resolved is not null);
         }
 
