@@ -12,8 +12,8 @@ using Mono.Cecil;
 namespace APIUpdater.Framework.Util
 {
     /// <summary>
-    /// Reads the update rules that configuration provider assemblies publish as attributes (see
-    /// DESIGN.md, "Update rules"), or their lines from the cache, where each provider's rules are
+    /// Reads the update rules that configuration provider assemblies publish as attributes,
+    /// or their lines from the cache, where each provider's rules are
     /// kept in a file named by the SHA1 of the provider.
     /// </summary>
     public static class ConfigurationProviderExtensions

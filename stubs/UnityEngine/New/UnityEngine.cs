@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine's UnityEngine assembly AFTER the API changes (not the real
-// engine). It publishes one update rule of every kind (DESIGN.md, "Update rules"). An old member
+// engine). It publishes one update rule of every kind. An old member
 // is kept only to carry its rule, and throws if still called; every new answer says "new engine".
 using System;
 using System.Collections.Generic;
